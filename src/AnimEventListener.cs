@@ -139,7 +139,7 @@ namespace JalbeRix
       }
 
       AnimationEvent anev = new AnimationEvent();
-      anev.time = clip.length;
+      anev.time = time;
       Debug.Log("animEvent.time  : " + anev.time);
       anev.functionName = "OnAnimEvent";
       anev.stringParameter = animEventName;

@@ -401,8 +401,9 @@ namespace JalbeRix
             Texture2D tex = new Texture2D((int)rect.width, (int)rect.height, TextureFormat.RGB24, false);
             tex.ReadPixels(rect, 0, 0);
             tex.Apply();
-            tex.EncodeToPNG();
+            byte[] bytes = tex.EncodeToPNG();
             string fullPath = GameLuaWrappers.GetRealPath(filepath);
+            File.WriteAllBytes(fullPath, bytes);
             Debug.Log(string.Format("截张: {0}", fullPath));
             return tex;
         }
