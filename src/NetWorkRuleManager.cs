@@ -60,14 +60,15 @@ namespace JalbeRix
         public bool WritePacket(LuaTable data, NetWorkPacket packet)
         {
             object head = data["head"];
+            ulong key = head is long ? unchecked((ulong)(long)head) : 0;
             NetWorkRule rule = null;
-            if (!(head is long) || !_Rules.TryGetValue(unchecked((ulong)(long)head), out rule))
+            if (!_Rules.TryGetValue(key, out rule))
             {
                 Debug.LogError("WritePacket: no rule for head " + head);
                 return false;
             }
 
-            packet.Head.ParaeUInt64(unchecked((ulong)(long)head));
+            packet.Head.ParaeUInt64(key);
             return WriteRule(rule, data, packet.Stream);
         }
 

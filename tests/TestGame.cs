@@ -14,7 +14,7 @@ using Xunit;
 
 public sealed class TestGame : IDisposable
 {
-    public const string Prelude = @"log = {}
+    private const string Prelude = @"log = {}
 function add(...)
   local t = table.pack(...)
   for i = 1, t.n do t[i] = tostring(t[i]) end

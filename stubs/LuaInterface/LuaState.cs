@@ -52,7 +52,6 @@ end";
             L = new Lua();
             L.Encoding = Encoding.UTF8;
             L.NewTable();
-            Keep(ToLua.Collect);
             L.PushCFunction(ToLua.Collect);
             L.SetField(-2, "__gc");
             L.PushBoolean(true);
