@@ -31,10 +31,11 @@ namespace JalbeRix
         }
 
         /// <summary>
-        /// 关闭当前LuaState，在新的LuaState中运行已读取的主脚本
+        /// 关闭所有模块和当前LuaState，在新的LuaState中运行已读取的主脚本
         /// </summary>
         public void ClearAndReStart()
         {
+            JalbeRixEntry.Shutdown();
             Close();
             Run();
         }

@@ -9,7 +9,7 @@ using Xunit;
 
 public class NetWorkTests
 {
-    private const string Handler = @"
+    internal const string Handler = @"
 handler = {}
 for _, name in ipairs({ 'OnConnectEnd', 'OnDisConnect', 'OnConnectedError', 'OnSocketClosed' }) do
   handler[name] = function(self, id) add(name, id, self == handler) end
@@ -20,8 +20,8 @@ proto = { 'Id(0,3,0,0)', 'Big(0,5,0,0)', 'Ratio(0,8,0,0)', 'Nick(0,14,16,0)', 'P
 message = { Id = -5, Big = 1 << 40, Ratio = 0.25, Nick = '玩家one', Pos = { X = 1.5, Y = -2 }, Count = 2,
   Items = { { Kind = 1, Num = 10 }, { Kind = 2, Num = 20 } }, Pair = { -1, 7 } }
 ";
-    private const string CheckMessage = "local r = received assert(r == proto and r.Id == -5 and r.Big == 1 << 40 and r.Ratio == 0.25 and r.Nick == '玩家one' and r.Pos.X == 1.5 and r.Pos.Y == -2 and r.Count == 2 and #r.Items == 2 and r.Items[2].Kind == 2 and r.Items[2].Num == 20 and r.Pair[1] == -1 and r.Pair[2] == 7)";
-    private const ulong Key = 1UL << 56 | 2UL << 48 | 3UL << 40 | 3;
+    internal const string CheckMessage = "local r = received assert(r == proto and r.Id == -5 and r.Big == 1 << 40 and r.Ratio == 0.25 and r.Nick == '玩家one' and r.Pos.X == 1.5 and r.Pos.Y == -2 and r.Count == 2 and #r.Items == 2 and r.Items[2].Kind == 2 and r.Items[2].Num == 20 and r.Pair[1] == -1 and r.Pair[2] == 7)";
+    internal const ulong Key = 1UL << 56 | 2UL << 48 | 3UL << 40 | 3;
 
     private static NetWorkManager Manager
     {
@@ -30,21 +30,25 @@ message = { Id = -5, Big = 1 << 40, Ratio = 0.25, Nick = '玩家one', Pos = { X 
 
     private static TestGame Connect()
     {
-        var game = new TestGame(Handler);
+        return Connect(new TestGame(Handler));
+    }
+
+    internal static TestGame Connect(TestGame game)
+    {
         GameLuaWrappers.BindNetWorkHandler(game.Lua.GetTable("handler"));
         GameLuaWrappers.ConnectServer("127.0.0.1", TestGame.Server.TcpPort, 1);
         TestGame.Until(() => game.Log().Contains("OnConnectEnd,1,true"));
         return game;
     }
 
-    private static LuaTable Message(TestGame game, ulong key)
+    internal static LuaTable Message(TestGame game, ulong key)
     {
         LuaTable message = game.Lua.GetTable("message");
         message["head"] = key;
         return message;
     }
 
-    private static void WaitForPacket(TestGame game, int count = 1)
+    internal static void WaitForPacket(TestGame game, int count = 1)
     {
         TestGame.Until(() => game.Log().Count(l => l.StartsWith("OnRecvPacket")) >= count);
     }

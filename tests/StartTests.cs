@@ -28,14 +28,24 @@ public class StartTests
     [Fact]
     public void ReStartRunsTheMainScriptReadAtStartInANewState()
     {
-        using (var game = new TestGame("main = (main or 0) + 1"))
+        using (var game = new TestGame("main = (main or 0) + 1" + NetWorkTests.Handler))
         {
             LuaState first = game.Lua;
             first.DoString("earlier = 1");
+            GameLuaWrappers.BindRecvTableGame(first.GetTable("proto"), 7, 0x0102);
+            GameLuaWrappers.ReLoadProto();
+            NetWorkTests.Connect(game);
             File.Delete(game.ScriptPath);
             GameLuaWrappers.ReStart();
             Assert.NotSame(first, game.Lua);
             game.Lua.DoString("assert(earlier == nil and main == 1)");
+
+            GameLuaWrappers.BindRecvTable(game.Lua.GetTable("proto"), NetWorkTests.Key);
+            GameLuaWrappers.ReLoadProto();
+            NetWorkTests.Connect(game);
+            Assert.True(JalbeRixEntry.GetManager<NetWorkManager>().SendMessage(1, NetWorkTests.Message(game, NetWorkTests.Key)));
+            NetWorkTests.WaitForPacket(game);
+            game.Lua.DoString(NetWorkTests.CheckMessage);
         }
     }
 
