@@ -25,6 +25,10 @@ namespace JalbeRix
         /// 当前任务文件已有的字节数
         /// </summary>
         private int _CurrentLength;
+        /// <summary>
+        /// 任务开始前文件的字节数，-1表示没有文件；失败时把文件恢复成这样
+        /// </summary>
+        private long _StartLength;
         private bool _Reported;
         private int _Serial;
         private DownloadLuaHandler _Handler;
@@ -96,7 +100,8 @@ namespace JalbeRix
                 _Task = _WaitingTasks.Dequeue();
                 _Reported = false;
                 // 已有部分文件时从其末尾续传
-                _CurrentLength = File.Exists(_Task.DownloadPath) ? (int)new FileInfo(_Task.DownloadPath).Length : 0;
+                _StartLength = File.Exists(_Task.DownloadPath) ? new FileInfo(_Task.DownloadPath).Length : -1;
+                _CurrentLength = (int)Math.Max(_StartLength, 0);
                 if (_CurrentLength > 0)
                 {
                     _Helper.Download(_Task.DownloadUri, _CurrentLength);
@@ -157,6 +162,17 @@ namespace JalbeRix
         private void OnError(object sender, DownloadAgentHelperErrorEventArgs e)
         {
             CloseFile();
+            if (_StartLength >= 0)
+            {
+                using (FileStream stream = new FileStream(_Task.DownloadPath, FileMode.Open, FileAccess.Write))
+                {
+                    stream.SetLength(_StartLength);
+                }
+            }
+            else if (File.Exists(_Task.DownloadPath))
+            {
+                File.Delete(_Task.DownloadPath);
+            }
             _Reported = true;
             if (DownloadFail != null)
             {

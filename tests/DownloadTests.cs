@@ -78,11 +78,18 @@ end
         using (TestGame game = Bind())
         {
             var manager = JalbeRixEntry.GetManager<DownloadManager>();
-            int missing = manager.AddDownload(NewPath(), TestGame.Url("missing.bin"));
+            string none = NewPath();
+            string part = NewPath();
+            Directory.CreateDirectory(Path.GetDirectoryName(part));
+            File.WriteAllBytes(part, Served.Take(5).ToArray());
+            int missing = manager.AddDownload(none, TestGame.Url("missing.bin"));
+            manager.AddDownload(part, TestGame.Url("missing.bin"));
             int next = manager.AddDownload(NewPath(), TestGame.Url("pack.bin"));
-            WaitForEnd(game, 2);
+            WaitForEnd(game, 3);
             Assert.Contains("OnDownloadFail," + missing + ",HTTP/1.1 404 Not Found,true", game.Log());
             Assert.Equal("OnDownloadSuccess," + next + "," + Served.Length + ",true", game.Log().Last());
+            Assert.False(File.Exists(none));
+            Assert.Equal(Served.Take(5), File.ReadAllBytes(part));
 
             int calls = game.Log().Length;
             GameLuaWrappers.UnBindDownHandler();

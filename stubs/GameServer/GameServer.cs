@@ -1,11 +1,12 @@
 // Stand-in for the game's server, on 127.0.0.1. TCP: every byte a client sends comes back to it.
 // HTTP: GET serves a file under the root folder (a Range header gives 206 with that part, a
-// missing file 404); POST and PUT answer 200 with the request body echoed.
+// missing file 404 with a short text body); POST and PUT answer 200 with the request body echoed.
 // Run alone: dotnet run --project stubs/GameServer -- ROOT [TCP_PORT] [HTTP_PORT]
 using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 
 public sealed class GameServer : IDisposable
@@ -96,11 +97,14 @@ public sealed class GameServer : IDisposable
                 if (!path.StartsWith(_Root) || !File.Exists(path))
                 {
                     response.StatusCode = 404;
-                    return;
+                    body = Encoding.UTF8.GetBytes("404 Not Found: " + request.Url.AbsolutePath);
                 }
-                body = File.ReadAllBytes(path);
+                else
+                {
+                    body = File.ReadAllBytes(path);
+                }
                 string range = request.Headers["Range"];
-                if (range != null && range.StartsWith("bytes="))
+                if (response.StatusCode != 404 && range != null && range.StartsWith("bytes="))
                 {
                     string[] ends = range.Substring(6).Split('-');
                     int from = int.Parse(ends[0]);
