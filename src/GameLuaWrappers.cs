@@ -349,7 +349,7 @@ namespace JalbeRix
             DirectoryInfo source = new DirectoryInfo(srcDir);
             DirectoryInfo target = new DirectoryInfo(tgtDir);
 
-            if (target.FullName.StartsWith(source.FullName, StringComparison.CurrentCultureIgnoreCase))
+            if ((target.FullName + Path.DirectorySeparatorChar).StartsWith(source.FullName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.CurrentCultureIgnoreCase))
             {
                 Debug.Log("父目录不能拷贝到子目录！");
                 return false;

@@ -68,6 +68,8 @@ public class FileTests
         Assert.Equal("d", File.ReadAllText(tgt + "/d.txt"));
         Assert.False(GameLuaWrappers.CopyDirectory(src, src + "/a/inner"));
         Assert.False(Directory.Exists(src + "/a/inner"));
+        Assert.True(GameLuaWrappers.CopyDirectory(src, src + "-backup"));
+        Assert.Equal("d", File.ReadAllText(src + "-backup/d.txt"));
         GameLuaWrappers.RemoveDirectory(tgt);
         Assert.False(Directory.Exists(tgt));
     }
