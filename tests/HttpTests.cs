@@ -31,12 +31,19 @@ public class HttpTests
     }
 
     [Fact]
-    public void GetGivesTheServedText()
+    public void GetGivesTheServedTextAlsoAfterItsObjectIsDestroyed()
     {
         File.WriteAllText(Path.Combine(TestGame.WebRoot, "notice.txt"), "服务器公告");
         Http.Get(TestGame.Url("notice.txt"), OnResult);
         WaitForResult();
         Assert.Equal(HTTP_RES.SUCCESS, _Result);
+        Assert.Equal("服务器公告", _Text);
+
+        UnityEngine.Object.Destroy(UnityEngine.GameObject.Find("JalbeRixUnityWebRequest"));
+        _Result = null;
+        _Text = null;
+        Http.Get(TestGame.Url("notice.txt"), OnResult);
+        WaitForResult();
         Assert.Equal("服务器公告", _Text);
     }
 

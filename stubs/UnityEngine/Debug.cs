@@ -74,9 +74,9 @@ namespace UnityEngine
                     if (!behaviour._Started)
                     {
                         behaviour._Started = true;
-                        Object.SendMessageTo(behaviour, "Start", new object[0]);
+                        Send(behaviour, "Start");
                     }
-                    Object.SendMessageTo(behaviour, "Update", new object[0]);
+                    Send(behaviour, "Update");
                 }
             }
             foreach (GameObject go in GameObject._Live.ToArray())
@@ -87,6 +87,19 @@ namespace UnityEngine
                 }
             }
             Networking.UnityWebRequest.DeliverAll();
+        }
+
+        /// <summary>As in the engine, an exception is logged and the frame goes on.</summary>
+        private static void Send(MonoBehaviour behaviour, string method)
+        {
+            try
+            {
+                Object.SendMessageTo(behaviour, method, new object[0]);
+            }
+            catch (Exception e)
+            {
+                Debug.LogError(e);
+            }
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Runtime.ExceptionServices;
 
 namespace UnityEngine
 {
+#pragma warning disable CS0660, CS0661 // == compares as the engine does; Equals and GetHashCode stay by reference
     public class Object
     {
         internal bool _Destroyed;
@@ -24,6 +25,19 @@ namespace UnityEngine
 
         internal virtual void OnDestroyed()
         {
+        }
+
+        /// <summary>As in the engine, a destroyed object compares equal to null.</summary>
+        public static bool operator ==(Object x, Object y)
+        {
+            bool xNull = (object)x == null || x._Destroyed;
+            bool yNull = (object)y == null || y._Destroyed;
+            return xNull || yNull ? xNull && yNull : ReferenceEquals(x, y);
+        }
+
+        public static bool operator !=(Object x, Object y)
+        {
+            return !(x == y);
         }
 
         /// <summary>Calls a Unity message such as Awake or Update by name, as the engine does.</summary>
@@ -47,6 +61,8 @@ namespace UnityEngine
             return false;
         }
     }
+
+#pragma warning restore CS0660, CS0661
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public sealed class RequireComponent : Attribute
