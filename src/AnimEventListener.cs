@@ -205,7 +205,7 @@ namespace JalbeRix
 
     public void RemoveEvent(string animName, float time)
     {
-      var str = string.Format("{0}_{1}", animName, time);
+      var str = string.Format("{0}_{1}_", animName, time);
       var keys = new List<string>();
       foreach (var keyValue in eventsMap)
       {

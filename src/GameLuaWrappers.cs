@@ -266,6 +266,7 @@ namespace JalbeRix
             CopyFile(path,tgtDir);
             CopyFile(path + ".manifest", tgtDir);
             AssetBundle assetBundle = null;
+            EncryptStream encryptStream = null;
             if (isDes)
             {
                 byte[] bytes = System.IO.File.ReadAllBytes(tgtDir+"/"+ infoFileName);
@@ -274,16 +275,19 @@ namespace JalbeRix
             }
             else
             {
-                EncryptStream encryptStream =  new EncryptStream(tgtDir + "/" + infoFileName, System.IO.FileMode.Open, FileAccess.Read, FileShare.None, 4096,false);
+                encryptStream =  new EncryptStream(tgtDir + "/" + infoFileName, System.IO.FileMode.Open, FileAccess.Read, FileShare.None, 4096,false);
 
                 assetBundle = AssetBundle.LoadFromStream(encryptStream);
-                encryptStream.Close();
             }
 
             List<string> abNameLstTemp = new List<string>(
                 ((AssetBundleManifest)assetBundle.LoadAsset("AssetBundleManifest")).GetAllAssetBundles()
             );
             assetBundle.Unload(true);
+            if (encryptStream != null)
+            {
+                encryptStream.Close();
+            }
             for (int i = 0; i < abNameLstTemp.Count; i++)
             {
                 String src = srcDis + "/" + abNameLstTemp[i];

@@ -107,12 +107,18 @@ namespace JalbeRix
 				while (!www.isDone);
 				try
 				{
+					if (!string.IsNullOrEmpty(www.error))
+						return false;
 					_Stream.Write(www.bytes, 0, www.bytes.Length);
 				}	
 				catch(Exception ex)
 				{
 					throw ex;		
 				}			
+				finally
+				{
+					www.Dispose();
+				}
 			}
 			return true;
 		}

@@ -243,6 +243,7 @@ namespace JalbeRix {
 				Connect(ipAda, port);
 			}catch(Exception)
 			{
+				ConnectedError();
 			}
 		}
 

@@ -304,7 +304,7 @@ namespace JalbeRix
             // Incoming packets for a channel are handled before its queued events. The queues are
             // shared, though, so the first channel in the loop raises every channel's pending
             // events.
-            foreach (var channel in _NetWorkChannels)
+            foreach (var channel in new List<KeyValuePair<byte, NetWorkChannel>>(_NetWorkChannels))
             {
                 channel.Value.Update();
                 var packet = channel.Value.GetOneRecvPacket();

@@ -148,8 +148,7 @@ namespace JalbeRix
         /// </summary>
         public void ResetRead()
         {
-            // With 3 parameters the position is 0; with fewer it goes negative.
-            Stream.Position = _Head.ParamCount - 3;
+            Stream.Position = 0;
         }
 
         public PacketHead Head

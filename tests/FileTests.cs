@@ -111,5 +111,6 @@ public class FileTests
             Assert.Equal("名字\0\0", read.ReadSTChars(4)); Assert.Equal("name\0\0", read.ReadSChars(6));
             Assert.Equal(read.Length, read.Position);
         }
+        Assert.False(new MiMemStream().LoadFile(path + ".missing"));
     }
 }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using JalbeRix;
 using LuaInterface;
 using Xunit;
@@ -77,6 +78,10 @@ message = { Id = -5, Big = 1 << 40, Ratio = 0.25, Nick = '玩家one', Pos = { X 
         new NetWorkHelper().Serialize(packet, wire);
         Assert.Equal(40000, packet.GetAddr());
         Assert.True(wire.Length < 1000);
+        var fresh = new NetWorkPacket();
+        fresh.Stream.WriteInt32(42);
+        fresh.ResetRead();
+        Assert.Equal(42, fresh.Stream.ReadInt32());
 
         using (TestGame game = Connect())
         {
@@ -140,9 +145,13 @@ message = { Id = -5, Big = 1 << 40, Ratio = 0.25, Nick = '玩家one', Pos = { X 
             probe.Start();
             int closedPort = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            Manager.ChannelConnectedError += id => Manager.CreateNetWorkChannel(4);
             GameLuaWrappers.ConnectServer("127.0.0.1", closedPort, 2);
-            TestGame.Until(() => game.Log().Contains("OnConnectedError,2,true"));
-            Assert.True(Manager.IsClosed(2));
+            Assert.True(SpinWait.SpinUntil(() => { JalbeRixEntry.Update(0.02f, 0.02f); return game.Log().Contains("OnConnectedError,2,true"); }, 10000));
+            Assert.True(Manager.IsClosed(2) && Manager.HasNetWorkChannel(4));
+
+            GameLuaWrappers.ConnectServer(new string('a', 300), TestGame.Server.TcpPort, 3);
+            TestGame.Until(() => game.Log().Contains("OnConnectedError,3,true"));
         }
     }
 

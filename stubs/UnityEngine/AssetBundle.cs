@@ -9,6 +9,7 @@ namespace UnityEngine
     public class AssetBundle : Object
     {
         private byte[] _Bytes;
+        private Stream _Stream;
 
         private AssetBundle(byte[] bytes)
         {
@@ -20,17 +21,13 @@ namespace UnityEngine
             return new AssetBundle(binary);
         }
 
-        /// <summary>Reads the stream through its own Read, so a decoding stream decodes.</summary>
+        /// <summary>
+        /// As in the engine, the stream is read when an asset is loaded, so it must stay open while
+        /// the bundle is loaded. It is read through its own Read, so a decoding stream decodes.
+        /// </summary>
         public static AssetBundle LoadFromStream(Stream stream)
         {
-            var bytes = new MemoryStream();
-            var buffer = new byte[4096];
-            int read;
-            while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
-            {
-                bytes.Write(buffer, 0, read);
-            }
-            return new AssetBundle(bytes.ToArray());
+            return new AssetBundle(null) { _Stream = stream };
         }
 
         public Object LoadAsset(string name)
@@ -38,6 +35,17 @@ namespace UnityEngine
             if (name != "AssetBundleManifest")
             {
                 return null;
+            }
+            if (_Bytes == null)
+            {
+                var bytes = new MemoryStream();
+                var buffer = new byte[4096];
+                int read;
+                while ((read = _Stream.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    bytes.Write(buffer, 0, read);
+                }
+                _Bytes = bytes.ToArray();
             }
             var names = new List<string>();
             foreach (string line in Encoding.UTF8.GetString(_Bytes).Split('\n'))
