@@ -39,7 +39,7 @@ namespace JalbeRix
         /// </summary>
         public static void ReStart()
         {
-            GameMgr.Instance.GetLuaEnginey().ClearAndReStart();
+            GameMgr.Instance.GetLuaEngine().ClearAndReStart();
         }
 
         #region 加载和下载

@@ -46,7 +46,7 @@ namespace JalbeRix
             }
         }
 
-        public LuaEngine GetLuaEnginey()
+        public LuaEngine GetLuaEngine()
         {
             return _LuaEngine;
         }

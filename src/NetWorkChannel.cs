@@ -270,7 +270,7 @@ namespace JalbeRix {
 
 			try
 			{
-				_Socket.BeginConnect(ipAddress, port, new AsyncCallback(ConnnectCallback), new ConnectState(_Socket, userdata));
+				_Socket.BeginConnect(ipAddress, port, new AsyncCallback(ConnectCallback), new ConnectState(_Socket, userdata));
 			}
 			catch
 			{
@@ -399,7 +399,7 @@ namespace JalbeRix {
 		/// 异步连接到服务器后回调
 		/// </summary>
 		/// <param name="ar"></param>
-		private void ConnnectCallback(IAsyncResult ar)
+		private void ConnectCallback(IAsyncResult ar)
 		{
 			ConnectState connectState = (ConnectState)ar.AsyncState;
 			try

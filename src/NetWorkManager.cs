@@ -35,9 +35,9 @@ namespace JalbeRix
             ChannelSocketClosed += _Handler.OnSocketClosed;
             // The queues must exist before any channel is created, because channel callbacks
             // enqueue into them.
-            _QueConnnectChannel = new Queue<byte>();
-            _QueDisConnnectChannel = new Queue<byte>();
-            _QueConnnectErrorChannel = new Queue<byte>();
+            _QueConnectChannel = new Queue<byte>();
+            _QueDisConnectChannel = new Queue<byte>();
+            _QueConnectErrorChannel = new Queue<byte>();
             _QueSocketClosedChannel = new Queue<byte>();
         }
 
@@ -128,9 +128,9 @@ namespace JalbeRix
         /// Socket-side callbacks fill these queues and Update drains them; every access takes a
         /// lock on the queue itself.
         /// </summary>
-        private Queue<byte> _QueConnnectChannel;
-        private Queue<byte> _QueDisConnnectChannel;
-        private Queue<byte> _QueConnnectErrorChannel;
+        private Queue<byte> _QueConnectChannel;
+        private Queue<byte> _QueDisConnectChannel;
+        private Queue<byte> _QueConnectErrorChannel;
         private Queue<byte> _QueSocketClosedChannel;
 
         /// <summary>
@@ -237,9 +237,9 @@ namespace JalbeRix
             // open, queued events for the removed id are still raised later.
             if (_NetWorkChannels.Count <= 0)
             {
-                _QueConnnectChannel.Clear();
-                _QueDisConnnectChannel.Clear();
-                _QueConnnectErrorChannel.Clear();
+                _QueConnectChannel.Clear();
+                _QueDisConnectChannel.Clear();
+                _QueConnectErrorChannel.Clear();
                 _QueSocketClosedChannel.Clear();
             }
 
@@ -317,11 +317,11 @@ namespace JalbeRix
                 // Count is read outside the lock. The handler also runs while holding the lock, so
                 // a callback that enqueues on the same thread can still proceed, because the lock
                 // is re-entrant.
-                while (_QueConnnectChannel.Count > 0)
+                while (_QueConnectChannel.Count > 0)
                 {
-                    lock (_QueConnnectChannel)
+                    lock (_QueConnectChannel)
                     {
-                        var ch = _QueConnnectChannel.Dequeue();
+                        var ch = _QueConnectChannel.Dequeue();
                         if (ChannelConnected != null)
                         {
                             ChannelConnected(ch);
@@ -329,11 +329,11 @@ namespace JalbeRix
                     }
                 }
 
-                while (_QueDisConnnectChannel.Count > 0)
+                while (_QueDisConnectChannel.Count > 0)
                 {
-                    lock (_QueDisConnnectChannel)
+                    lock (_QueDisConnectChannel)
                     {
-                        var ch = _QueDisConnnectChannel.Dequeue();
+                        var ch = _QueDisConnectChannel.Dequeue();
                         if (ChannelDisConnected != null)
                         {
                             ChannelDisConnected(ch);
@@ -341,11 +341,11 @@ namespace JalbeRix
                     }
                 }
 
-                while (_QueConnnectErrorChannel.Count > 0)
+                while (_QueConnectErrorChannel.Count > 0)
                 {
-                    lock (_QueConnnectErrorChannel)
+                    lock (_QueConnectErrorChannel)
                     {
-                        var ch = _QueConnnectErrorChannel.Dequeue();
+                        var ch = _QueConnectErrorChannel.Dequeue();
                         if (ChannelConnectedError != null)
                         {
                             ChannelConnectedError(ch);
@@ -425,17 +425,17 @@ namespace JalbeRix
         {
             // This may run on a socket thread, so the id is only queued here and raised later in
             // Update.
-            lock (_QueConnnectChannel)
+            lock (_QueConnectChannel)
             {
-                _QueConnnectChannel.Enqueue(id);
+                _QueConnectChannel.Enqueue(id);
             }
         }
 
         void OnNetWorkChannelDisConnected(byte id)
         {
-            lock (_QueDisConnnectChannel)
+            lock (_QueDisConnectChannel)
             {
-                _QueDisConnnectChannel.Enqueue(id);
+                _QueDisConnectChannel.Enqueue(id);
             }
         }
 
@@ -445,9 +445,9 @@ namespace JalbeRix
         /// <param name="id"></param>
         void OnNetWorkChannelConnectedError(byte id)
         {
-            lock (_QueConnnectErrorChannel)
+            lock (_QueConnectErrorChannel)
             {
-                _QueConnnectErrorChannel.Enqueue(id);
+                _QueConnectErrorChannel.Enqueue(id);
             }
         }
 

@@ -79,7 +79,7 @@ namespace JalbeRix
             return true;
         }
 
-        public bool ParaeUInt64(UInt64 info)
+        public bool ParseUInt64(UInt64 info)
         {
             var tmpSpan = BitConverter.GetBytes(info);
             // The reversal mirrors HeadFullNumber, so the value round-trips. Byte 7 after the copy

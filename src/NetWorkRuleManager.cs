@@ -68,7 +68,7 @@ namespace JalbeRix
                 return false;
             }
 
-            packet.Head.ParaeUInt64(key);
+            packet.Head.ParseUInt64(key);
             return WriteRule(rule, data, packet.Stream);
         }
 

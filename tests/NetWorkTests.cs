@@ -72,7 +72,7 @@ message = { Id = -5, Big = 1 << 40, Ratio = 0.25, Nick = '玩家one', Pos = { X 
     public void LongBodyGoesOutCompressedAndComesBackWhole()
     {
         var packet = new NetWorkPacket();
-        packet.Head.ParaeUInt64(Key);
+        packet.Head.ParseUInt64(Key);
         packet.Stream.WriteSChars(new string('x', 40000), 40000);
         var wire = new MiMemStream();
         new NetWorkHelper().Serialize(packet, wire);

@@ -39,7 +39,7 @@ end
 
     public LuaState Lua
     {
-        get { return GameMgr.Instance.GetLuaEnginey().LuaState; }
+        get { return GameMgr.Instance.GetLuaEngine().LuaState; }
     }
 
     public static string Url(string file)
