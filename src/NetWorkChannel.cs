@@ -266,7 +266,7 @@ namespace JalbeRix {
 			_Socket = new Socket(ipAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 
 			_SendState.Reset();
-			_ReceiveState.Reset(13);
+			_ReceiveState.Reset(NetWorkPacket.DEF_HEAD_LEN);
 
 			try
 			{

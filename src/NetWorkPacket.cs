@@ -217,7 +217,7 @@ namespace JalbeRix
         public override string ToString()
         {
             string ret = "";
-            using (var sendTempStream = new MiMemStream(11))
+            using (var sendTempStream = new MiMemStream(PacketHead.DEF_HEAD_LEN))
             {
                 sendTempStream.WriteInt64(_Head.Addr);
                 sendTempStream.WriteUChar(_Head[0x00]);
@@ -225,8 +225,8 @@ namespace JalbeRix
                 sendTempStream.WriteUChar(_Head[0x02]);
                 byte[] buffer = sendTempStream.GetBuffer();
 
-                // 11 is the header length: 8 address bytes and 3 parameter bytes.
-                for (int i = 0; i < 11; ++i)
+                // The header: 8 address bytes and 3 parameter bytes.
+                for (int i = 0; i < PacketHead.DEF_HEAD_LEN; ++i)
                 {
 
                     ret += buffer[i];
