@@ -29,8 +29,7 @@ namespace JalbeRix
             }
             if (less >0)
             {
-                 var temp1= _tempStr.Substring(0, less);
-                    sb.Append(temp1);
+                sb.Append(_tempStr, 0, less);
             }
 
             return sb.ToString();

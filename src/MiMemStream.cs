@@ -140,7 +140,7 @@ namespace JalbeRix
         public Int16 ReadShort()
         {
             Read(_NumberReadBuffer, 0, sizeof(Int16));
-            return (Int16)(BitConverter.ToInt16(_NumberReadBuffer, 0));
+            return BitConverter.ToInt16(_NumberReadBuffer, 0);
         }
         public void WriteShort(Int16 value)
         {
@@ -150,7 +150,7 @@ namespace JalbeRix
         public UInt16 ReadUShort()
         {
             Read(_NumberReadBuffer, 0, sizeof(UInt16));
-            return (UInt16)(BitConverter.ToUInt16(_NumberReadBuffer, 0));
+            return BitConverter.ToUInt16(_NumberReadBuffer, 0);
         }
         public void WriteUShort(UInt16 value)
         {

@@ -44,8 +44,7 @@ namespace JalbeRix
                 // becomes the most significant byte of the value.
                 Array.Copy(_Params, _TmpParams, 8);
                 Array.Reverse(_TmpParams);
-                var ui64 = BitConverter.ToUInt64(_TmpParams, 0);
-                return ui64;
+                return BitConverter.ToUInt64(_TmpParams, 0);
             }
         }
         /// <summary>
